@@ -1,0 +1,147 @@
+using Microsoft.SharePoint.WebControls;
+using System;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using System.IO;
+using Microsoft.SharePoint;
+using System.Web;
+
+namespace UploadFiles
+{
+    public class FilesUploadPropEditControl : UserControl, IFieldEditor
+    {
+        protected TextBox txtSiteURL;
+        protected TextBox txtIISBaseURL;
+        protected DropDownList uploadTypeDDList;
+        private string value = " ";
+        private string iisBaseURLValue = " ";
+        private string uploadMethod = "HTTP Post upload";
+
+        public void InitializeWithField(SPField field)
+        {
+            UploadFiles upload = field as UploadFiles;
+
+            if (upload != null)
+            {
+                EnsureChildControls();
+                
+                //Check post back
+                value = txtSiteURL.Text;
+                iisBaseURLValue = txtIISBaseURL.Text;
+
+                if (upload.GetCustomProperty("UploadLocation") != null)
+                {
+                    txtSiteURL.Text = upload.GetCustomProperty("UploadLocation").ToString();
+                }
+                if (upload.GetCustomProperty("IISBaseURL") != null)
+                {
+                    txtIISBaseURL.Text = upload.GetCustomProperty("IISBaseURL").ToString();
+                }
+                if (upload.GetCustomProperty("UploadMethod") != null)
+                {
+                    uploadMethod = upload.GetCustomProperty("UploadMethod").ToString();
+                }
+                SetUploadMethodSelectedValue();
+            }
+        }
+
+        public void SetUploadMethodSelectedValue()
+        {
+            if (!IsPostBack)
+            {
+                if (!string.IsNullOrEmpty(uploadMethod))
+                {
+                    ListItem selectedItem = uploadTypeDDList.Items.FindByText(uploadMethod);
+                    if (selectedItem != null)
+                    {
+                        selectedItem.Selected = true;
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Determines whether the new field containig control is placed in its own section.
+        /// </summary>
+        public bool DisplayAsNewSection
+        {
+            get
+            {
+                return true;
+            }
+        }
+
+        /// <summary>
+        /// Called before field is created.
+        /// </summary>
+        /// <param name="field"></param>
+        /// <param name="isNewField"></param>
+        public void OnSaveChange(SPField field, bool isNewField)
+        {
+            UploadFiles upload = field as UploadFiles;
+            if(!string.IsNullOrEmpty(uploadTypeDDList.SelectedValue))
+            {
+                uploadMethod = uploadTypeDDList.SelectedValue;
+            }
+            else
+            {
+                uploadMethod = "HTTP Post upload";
+            }
+            if (isNewField)
+            {
+
+                value = txtSiteURL.Text;
+                iisBaseURLValue = txtIISBaseURL.Text;
+
+                ValidateDirectory();
+                upload.UpdateUploadLocation(value + "###" + iisBaseURLValue + "###" + uploadMethod);
+            }
+            else
+            {
+                ValidateDirectory();
+                upload.UploadLocation = value + "###" + iisBaseURLValue + "###" + uploadMethod;
+            }
+        }
+
+        public void ValidateDirectory()
+        {
+            if (!(string.IsNullOrEmpty(value)))
+            {
+                if (Directory.Exists(value))
+                {
+                    FormatUploadLocation();
+                }
+                else
+                {
+                    throw new SPException("Check if the UploadLocationURI exists. If network share, make sure you are authenticated to the share.");
+                }
+            }
+        }
+
+        public void FormatUploadLocation()
+        {
+            if (!(string.IsNullOrEmpty(value)))
+            {
+                if (!(value.EndsWith(@"\")))
+                {
+                    value += @"\";
+                }
+            }
+            if (!(string.IsNullOrEmpty(iisBaseURLValue)))
+            {
+                if (!(iisBaseURLValue.EndsWith(@"/")))
+                {
+                    iisBaseURLValue += "/";
+                }
+            }
+        }
+
+        protected override void CreateChildControls()
+        {
+            base.CreateChildControls();
+
+            uploadTypeDDList.Items.Add(@"HTTP Post upload");
+            uploadTypeDDList.Items.Add(@"Silverlight upload");
+        }
+    }
+}

@@ -1,0 +1,19 @@
+using System.Web.UI.WebControls;
+
+namespace UploadFiles
+{
+    public class RBL : RadioButtonList
+    {
+        public void MyLoadViewState(object savedviewstate)
+        {
+            base.LoadViewState(savedviewstate);
+        }
+
+        public object MySaveViewState()
+        {
+            int ItemCount = Items.Count;
+            object objState = base.SaveViewState();
+            return objState;
+        }
+    }
+}
