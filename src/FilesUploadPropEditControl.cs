@@ -29,13 +29,13 @@ namespace UploadFiles
                 value = txtSiteURL.Text;
                 iisBaseURLValue = txtIISBaseURL.Text;
 
-                if (upload.GetCustomProperty("UploadLocation") != null)
+                if (upload.GetCustomProperty("Upload Location URI") != null)
                 {
-                    txtSiteURL.Text = upload.GetCustomProperty("UploadLocation").ToString();
+                    txtSiteURL.Text = upload.GetCustomProperty("Upload Location URI").ToString();
                 }
-                if (upload.GetCustomProperty("IISBaseURL") != null)
+                if (upload.GetCustomProperty("IIS Base URL") != null)
                 {
-                    txtIISBaseURL.Text = upload.GetCustomProperty("IISBaseURL").ToString();
+                    txtIISBaseURL.Text = upload.GetCustomProperty("IIS Base URL").ToString();
                 }
                 if (upload.GetCustomProperty("UploadMethod") != null)
                 {

@@ -28,7 +28,7 @@ namespace UploadFiles
                 {
                     FileData data = new FileData();
                     data.IsPrimary = info.IsPrimary;
-                    data.FileType = info.IsInLocalFileStore ? FileType.Stored : FileType.Linked;
+                    data.FileType = info.IsInLocalFileStore ? FileType.Local : FileType.Reference;
                     data.FileName = info.FileName;
                     fileXml.Files.Add(data);
                 }
@@ -273,10 +273,10 @@ namespace UploadFiles
                     { 
                         FileName = data.FileName, 
                         IsPrimary = data.IsPrimary, 
-                        IsInLocalFileStore = data.FileType == FileType.Stored,
-                        ServerPath = data.FileType == FileType.Stored ? xml.ServerPath : string.Empty,
-                        ClientPath = data.FileType == FileType.Stored ? xml.ClientUrl : string.Empty,
-                        ClientLink = data.FileType == FileType.Stored ? xml.ClientUrl + data.FileName : data.FileName,
+                        IsInLocalFileStore = data.FileType == FileType.Local,
+                        ServerPath = data.FileType == FileType.Local ? xml.ServerPath : string.Empty,
+                        ClientPath = data.FileType == FileType.Local ? xml.ClientUrl : string.Empty,
+                        ClientLink = data.FileType == FileType.Local ? xml.ClientUrl + data.FileName : data.FileName,
                         Action = FileInfoAction.None
                     };
                     files.Files.Add(externalFile);

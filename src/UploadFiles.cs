@@ -115,8 +115,8 @@ namespace UploadFiles
             string[] uploadLocationArray = UploadLocation == null ? null : UploadLocation.Split(new string[] { "###" }, System.StringSplitOptions.None);
             if (uploadLocationArray != null && uploadLocationArray.Length > 2)
             {
-                SetCustomProperty("UploadLocation", uploadLocationArray[0]);
-                SetCustomProperty("IISBaseURL", uploadLocationArray[1]);
+                SetCustomProperty("Upload Location URI", uploadLocationArray[0]);
+                SetCustomProperty("IIS Base URL", uploadLocationArray[1]);
                 SetCustomProperty("UploadMethod", uploadLocationArray[2]);
             }
 
