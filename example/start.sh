@@ -7,7 +7,7 @@ port=${PORT:-8080}
 out=$root/example/out/$port
 site=$out/site
 
-dotnet build "$root/src/UploadFiles.csproj" -nologo -v quiet -clp:ErrorsOnly
+dotnet build "$root/src/UploadFiles.csproj" -nologo -v quiet -clp:"ErrorsOnly;NoSummary"
 rm -rf "$out"
 mkdir -p "$site/bin" "$site/_controltemplates" "$site/ClientBin" "$site/App_Data" "$out/uploads" "$out/temp"
 cp "$root"/src/bin/Debug/net48/*.dll "$site/bin/"

@@ -19,7 +19,7 @@ namespace UploadFiles.Tests
     /// <summary>
     /// The example site, started with its start command on a free loopback port, and stopped at the end.
     /// </summary>
-    public sealed class Site : IDisposable
+    public class Site : IDisposable
     {
         private readonly Process process;
         public readonly string Url;
@@ -46,11 +46,31 @@ namespace UploadFiles.Tests
                 if (line.StartsWith("Upload base URL: ")) UploadUrl = line.Substring(17);
             }
             Assert.NotNull(UploadUrl);
-            for (int tries = 0; !Client.GetAsync(Url + "Settings.aspx").Result.IsSuccessStatusCode; tries++)
+            for (int tries = 0; !Answers(Url + "Settings.aspx"); tries++)
             {
                 Assert.True(tries < 60, "the site did not answer");
                 Thread.Sleep(1000);
             }
+        }
+
+        private bool Answers(string url)
+        {
+            try
+            {
+                return Client.GetAsync(url).Result.IsSuccessStatusCode;
+            }
+            catch (AggregateException)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>Adds an Upload Files column on the settings page, with the site's upload folder.</summary>
+        public async Task AddColumn(string name, string uploadMethod)
+        {
+            var page = await Get("Settings.aspx");
+            page.Set("ColumnName", name).Set("txtSiteURL", UploadFolder).Set("txtIISBaseURL", UploadUrl).Set("uploadTypeDDList", uploadMethod).Set("Ok", "OK");
+            Assert.EndsWith("field=" + name, (await Submit(page)).Url.ToString());
         }
 
         public async Task<Page> Get(string path)
@@ -96,7 +116,7 @@ namespace UploadFiles.Tests
                 string type = attributes.ContainsKey("type") ? attributes["type"] : "text";
                 if (!attributes.ContainsKey("name") || type == "submit" || type == "file") continue;
                 if ((type == "radio" || type == "checkbox") && !input.Value.Contains("checked")) continue;
-                Fields[attributes["name"]] = attributes.ContainsKey("value") ? attributes["value"] : "on";
+                Fields[attributes["name"]] = attributes.ContainsKey("value") ? attributes["value"] : type == "text" ? "" : "on";
             }
             foreach (Match select in Regex.Matches(html, "<select name=\"([^\"]*)\"[^>]*>(.*?)</select>", RegexOptions.Singleline))
             {

@@ -1,0 +1,81 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace UploadFiles.Tests
+{
+    public class HttpSite : Site
+    {
+        public HttpSite()
+        {
+            AddColumn("Files", "HTTP Post upload").Wait();
+        }
+    }
+
+    public class HttpUploadTests : IClassFixture<HttpSite>
+    {
+        private readonly Site site;
+
+        public HttpUploadTests(HttpSite site)
+        {
+            this.site = site;
+        }
+
+        private static Tuple<string, string, byte[]> File(string field, string name)
+        {
+            return Tuple.Create(field, name, Encoding.UTF8.GetBytes("content of " + name));
+        }
+
+        private static string[] Links(Page page)
+        {
+            return Regex.Matches(page.Html, "<a id=\"field0_hyperlink\\d+\"( href=\"([^\"]*)\")?>([^<]*)</a>").Cast<Match>()
+                .Select(link => link.Groups[3].Value + " " + link.Groups[2].Value).ToArray();
+        }
+
+        /// <summary>New form: files in rows 1 and 2, a link in row 4, an empty link in row 3, javascript in row 5.</summary>
+        private async Task<Page> NewItem()
+        {
+            var page = await site.Get("Item.aspx");
+            page.Set("Row3", "NonHostedContent3").Set("Row4", "NonHostedContent4").Set("NonHostedContentText4", "http://127.0.0.1/x")
+                .Set("Row5", "NonHostedContent5").Set("NonHostedContentText5", "javascript:alert(1)").Set("Save", "Save");
+            return await site.Submit(page, File("FileUpload2", "second.txt"), File("FileUpload1", "first.txt"));
+        }
+
+        [Fact]
+        public async Task NewItemStoresFilesAndLinksAndDisplaysThemPrimaryFirst()
+        {
+            var page = await NewItem();
+
+            var links = Links(page);
+            Assert.Equal(4, links.Length);
+            var folder = Regex.Match(links[0], "^first.txt " + Regex.Escape(site.UploadUrl) + "([-0-9a-f]{36}/[-0-9a-f]{36}/[-0-9a-f]{36}/)first.txt$").Groups[1].Value;
+            Assert.NotEqual("", folder);
+            Assert.Equal("second.txt " + site.UploadUrl + folder + "second.txt", links[1]);
+            Assert.Equal("http://127.0.0.1/x http://127.0.0.1/x", links[2]);
+            Assert.Equal("javascript:alert(1) ", links[3]);
+            Assert.Equal("content of first.txt", await site.Client.GetStringAsync(site.UploadUrl + folder + "first.txt"));
+            Assert.True(System.IO.File.Exists(Path.Combine(site.UploadFolder, folder, "second.txt")));
+        }
+
+        [Fact]
+        public async Task EditChangesThePrimaryDeletesAndAddsFiles()
+        {
+            var display = await NewItem();
+            var folder = Path.GetDirectoryName(new Uri(site.UploadUrl).MakeRelativeUri(new Uri(Links(display)[0].Split(' ')[1])).ToString());
+            var page = await site.Get(display.Url.ToString().Replace("?ID=", "?mode=Edit&ID="));
+            Assert.Contains("value=\"second.txt\"", page.Html);
+
+            page.Set("rbn", "second.txt").Set("field0_chk_0", "on").Set("Save", "Save");
+            page = await site.Submit(page, File("FileUpload1", "third.txt"));
+
+            var links = Links(page);
+            Assert.Equal(new[] { "second.txt", "http://127.0.0.1/x", "javascript:alert(1)", "third.txt" }, links.Select(link => link.Split(' ')[0]));
+            Assert.False(System.IO.File.Exists(Path.Combine(site.UploadFolder, folder, "first.txt")));
+            Assert.True(System.IO.File.Exists(Path.Combine(site.UploadFolder, folder, "third.txt")));
+        }
+    }
+}
