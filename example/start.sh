@@ -7,13 +7,16 @@ port=${PORT:-8080}
 out=$root/example/out/$port
 site=$out/site
 
-dotnet build "$root/src/UploadFiles.csproj" -nologo -v quiet -clp:"ErrorsOnly;NoSummary"
+build=$(dotnet build "$root/src/UploadFiles.csproj" -nologo 2>&1) || { echo "$build"; exit 1; }
 rm -rf "$out"
 mkdir -p "$site/bin" "$site/_controltemplates" "$site/ClientBin" "$site/App_Data" "$out/uploads" "$out/temp"
 cp "$root"/src/bin/Debug/net48/*.dll "$site/bin/"
 cp "$root"/src/TEMPLATE/CONTROLTEMPLATES/*.ascx "$site/_controltemplates/"
 cp "$root"/src/TEMPLATE/XML/fldtypes_UploadFiles.xml "$site/App_Data/"
+cp "$root"/src/ClientBin/UploadHandler.aspx "$site/ClientBin/"
 cp "$root"/example/*.aspx "$root"/example/web.config "$site/"
+# the converters, at the paths the code names (C:\name.exe is /name.exe under MONO_IOMAP)
+cp "$root"/stubs/converters/*.exe /
 
 cat > "$out/nginx.conf" <<CONF
 user root;
