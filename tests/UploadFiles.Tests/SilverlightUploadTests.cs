@@ -86,10 +86,12 @@ namespace UploadFiles.Tests
             await Chunk(xml.ServerPath + "clip.mp4", File.ReadAllBytes(inside), 0, true);
             await Chunk(xml.ServerPath + "deck.ppt", Encoding.ASCII.GetBytes("slides"), 0, true);
             await Chunk(xml.ServerPath + "notes.txt", Encoding.ASCII.GetBytes("notes"), 0, true);
+            await Chunk(xml.ServerPath + "say\"hi\".mp4", Encoding.ASCII.GetBytes("kept as it is"), 0, true);
             string outside = Path.GetTempFileName();
             xml.Files.Add(new FileData { FileName = "clip.mp4", IsPrimary = true });
             xml.Files.Add(new FileData { FileName = "deck.ppt" });
             xml.Files.Add(new FileData { FileName = "notes.txt" });
+            xml.Files.Add(new FileData { FileName = "say\"hi\".mp4" });
             xml.Files.Add(new FileData { FileName = "../../../source.mp4", FileAction = FileAction.Delete });
             xml.Files.Add(new FileData { FileName = outside, FileAction = FileAction.Delete });
 
@@ -97,10 +99,10 @@ namespace UploadFiles.Tests
             page = await site.Submit(page);
             var stored = HiddenFileXml(await site.Get(page.Url.ToString().Replace("?ID=", "?mode=Edit&ID=")));
 
-            Assert.Equal(new[] { "clip.wmv", "deck.wmv", "notes.txt" }, stored.Files.ConvertAll(file => file.FileName));
+            Assert.Equal(new[] { "clip.wmv", "deck.wmv", "notes.txt", "say\"hi\".mp4" }, stored.Files.ConvertAll(file => file.FileName));
             Assert.True(stored.Files[0].IsPrimary);
             string folder = xml.ServerPath.Replace('\\', '/');
-            Assert.Equal(new[] { "clip.wmv", "deck.wmv", "notes.txt" }, Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(name => name));
+            Assert.Equal(new[] { "clip.wmv", "deck.wmv", "notes.txt", "say\"hi\".mp4" }, Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(name => name));
             Assert.False(File.Exists(inside));
             Assert.True(File.Exists(outside));
             File.Delete(outside);

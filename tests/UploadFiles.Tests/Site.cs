@@ -38,18 +38,26 @@ namespace UploadFiles.Tests
             var start = new ProcessStartInfo("bash", Path.Combine(root, "example", "start.sh")) { UseShellExecute = false, RedirectStandardOutput = true };
             start.EnvironmentVariables["PORT"] = port.ToString();
             process = Process.Start(start);
-            string line;
-            while (UploadUrl == null && (line = process.StandardOutput.ReadLine()) != null)
+            try
             {
-                if (line.StartsWith("Site: ")) Url = line.Substring(6).Replace("Settings.aspx", "");
-                if (line.StartsWith("Upload folder: ")) UploadFolder = line.Substring(15);
-                if (line.StartsWith("Upload base URL: ")) UploadUrl = line.Substring(17);
+                string line;
+                while (UploadUrl == null && (line = process.StandardOutput.ReadLine()) != null)
+                {
+                    if (line.StartsWith("Site: ")) Url = line.Substring(6).Replace("Settings.aspx", "");
+                    if (line.StartsWith("Upload folder: ")) UploadFolder = line.Substring(15);
+                    if (line.StartsWith("Upload base URL: ")) UploadUrl = line.Substring(17);
+                }
+                Assert.NotNull(UploadUrl);
+                for (int tries = 0; !Answers(Url + "Settings.aspx"); tries++)
+                {
+                    Assert.True(tries < 60, "the site did not answer");
+                    Thread.Sleep(1000);
+                }
             }
-            Assert.NotNull(UploadUrl);
-            for (int tries = 0; !Answers(Url + "Settings.aspx"); tries++)
+            catch
             {
-                Assert.True(tries < 60, "the site did not answer");
-                Thread.Sleep(1000);
+                Dispose();
+                throw;
             }
         }
 
