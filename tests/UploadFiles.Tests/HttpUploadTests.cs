@@ -10,10 +10,7 @@ namespace UploadFiles.Tests
 {
     public class HttpSite : Site
     {
-        public HttpSite()
-        {
-            AddColumn("Files", "HTTP Post upload").Wait();
-        }
+        public HttpSite() : base("Files", "HTTP Post upload") { }
     }
 
     public class HttpUploadTests : IClassFixture<HttpSite>

@@ -13,10 +13,7 @@ namespace UploadFiles.Tests
 {
     public class SilverlightSite : Site
     {
-        public SilverlightSite()
-        {
-            AddColumn("Media", "Silverlight upload").Wait();
-        }
+        public SilverlightSite() : base("Media", "Silverlight upload") { }
     }
 
     public class SilverlightUploadTests : IClassFixture<SilverlightSite>

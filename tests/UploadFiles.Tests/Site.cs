@@ -27,7 +27,10 @@ namespace UploadFiles.Tests
         public readonly string UploadUrl;
         public readonly HttpClient Client = new HttpClient { Timeout = TimeSpan.FromMinutes(5) };
 
-        public Site()
+        public Site() : this(null, null) { }
+
+        /// <summary>Starts the site and, when a column name is given, adds that Upload Files column.</summary>
+        protected Site(string column, string uploadMethod)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -53,6 +56,7 @@ namespace UploadFiles.Tests
                     Assert.True(tries < 60, "the site did not answer");
                     Thread.Sleep(1000);
                 }
+                if (column != null) AddColumn(column, uploadMethod).Wait();
             }
             catch
             {
@@ -74,7 +78,7 @@ namespace UploadFiles.Tests
         }
 
         /// <summary>Adds an Upload Files column on the settings page, with the site's upload folder.</summary>
-        public async Task AddColumn(string name, string uploadMethod)
+        private async Task AddColumn(string name, string uploadMethod)
         {
             var page = await Get("Settings.aspx");
             page.Set("ColumnName", name).Set("txtSiteURL", UploadFolder).Set("txtIISBaseURL", UploadUrl).Set("uploadTypeDDList", uploadMethod).Set("Ok", "OK");
