@@ -37,14 +37,14 @@ namespace UploadFiles
             {
                 this.EnsureChildControls();
 
-                if (Field.GetCustomProperty("Upload Method") == null)
+                if (Field.GetCustomProperty("UploadMethod") == null)
                 {
                     return UploadDisplayMode.HttpUpload;
                 }
 
-                string uploadMethod = Field.GetCustomProperty("Upload Method").ToString();
+                string uploadMethod = Field.GetCustomProperty("UploadMethod").ToString();
                 if (string.IsNullOrEmpty(uploadMethod)) return UploadDisplayMode.HttpUpload;
-                if (uploadMethod == "Silverlight") return UploadDisplayMode.Silverlight;
+                if (uploadMethod == "Silverlight upload") return UploadDisplayMode.Silverlight;
                 return UploadDisplayMode.HttpUpload;
             }
         }

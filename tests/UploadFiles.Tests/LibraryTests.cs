@@ -85,6 +85,17 @@ namespace UploadFiles.Tests
             Assert.IsType<HttpUploadFilesFieldControl>(field.FieldRenderingControl);
         }
 
+        [Fact]
+        public void DisplayModeFollowsTheUploadMethod()
+        {
+            var field = new UploadFiles(new SPFieldCollection(), "Files");
+            field.SetCustomProperty("UploadMethod", "Silverlight upload");
+            var control = new SilverlightUploadFieldControl { Field = field, ControlMode = Microsoft.SharePoint.WebControls.SPControlMode.Display };
+            Assert.Equal(UploadFilesFieldControl.UploadDisplayMode.Silverlight, control.DisplayMode);
+            field.SetCustomProperty("UploadMethod", "HTTP Post upload");
+            Assert.Equal(UploadFilesFieldControl.UploadDisplayMode.HttpUpload, control.DisplayMode);
+        }
+
         private class TrackedRBL : RBL
         {
             public TrackedRBL()
