@@ -3,6 +3,7 @@
 <%@ Import Namespace="Microsoft.SharePoint.WebControls" %>
 <script runat="server">
     // SharePoint's part of the item form: New (no ID), Display (?ID=) and Edit (?ID=&mode=Edit), with each column's control.
+    // Save has each column's control write its value into the item, then saves the item.
     protected void Page_Init(object sender, EventArgs e)
     {
         SPContext context = SPContext.Current;
@@ -27,6 +28,10 @@
     protected void Save_Click(object sender, EventArgs e)
     {
         SPListItem item = SPContext.Current.ListItem;
+        foreach (Control control in Fields.Controls)
+        {
+            if (control is BaseFieldControl) ((BaseFieldControl)control).UpdateFieldValueInItem();
+        }
         item.Update();
         Response.Redirect("Item.aspx?ID=" + item.ID);
     }

@@ -254,12 +254,9 @@ namespace UploadFiles
                 base.CreateChildControls();
                 string filesMetadataSerializedString = string.Empty;
 
-                if (!Page.IsPostBack)
+                if (!string.IsNullOrEmpty(FilesMetaDataSerializedString))
                 {
-                    if (!string.IsNullOrEmpty(FilesMetaDataSerializedString))
-                    {
-                        filesMetadataSerializedString = FilesMetaDataSerializedString;
-                    }
+                    filesMetadataSerializedString = FilesMetaDataSerializedString;
                 }
 
                 if (!string.IsNullOrEmpty(filesMetadataSerializedString))
@@ -425,16 +422,16 @@ namespace UploadFiles
                                 selectedIndex = i;
                             }
                         }
-
-                        foreach (ListItem li in radioButtonList.Items)
-                        {
-                            CheckBox checkbox = new CheckBox();
-                            checkbox.ID = string.Format(CheckBoxIdFormatString, this.UniqueID, checkBoxIndex++);
-                            checkbox.Checked = li.Attributes["Action"] == FileInfoAction.Delete.ToString();
-                            this.Page.RegisterRequiresPostBack(checkbox);
-                            checkboxes.Add(checkbox);
-                        }
                     }
+                }
+
+                foreach (ListItem li in radioButtonList.Items)
+                {
+                    CheckBox checkbox = new CheckBox();
+                    checkbox.ID = string.Format(CheckBoxIdFormatString, this.UniqueID, checkBoxIndex++);
+                    checkbox.Checked = li.Attributes["Action"] == FileInfoAction.Delete.ToString();
+                    this.Page.RegisterRequiresPostBack(checkbox);
+                    checkboxes.Add(checkbox);
                 }
             }
 
@@ -626,7 +623,6 @@ namespace UploadFiles
         void IPostBackDataHandler.RaisePostDataChangedEvent()
         {
             System.Diagnostics.Trace.WriteLine("entering RaisePostDataChangedEvent method");
-            UpdateFieldValueInItem();
             System.Diagnostics.Trace.WriteLine("exiting RaisePostDataChaangedEvent method");
         }
 
@@ -637,7 +633,10 @@ namespace UploadFiles
             {
                 try
                 {
-                    System.IO.File.Delete(fileInfo.ServerPath + fileInfo.FileName);
+                    if (fileInfo.IsInLocalFileStore)
+                    {
+                        System.IO.File.Delete(fileInfo.ServerPath + fileInfo.FileName);
+                    }
 
                     ListItem liRemove = new ListItem(fileInfo.FileName, fileInfo.FileName);
                     radioButtonList.Items.Remove(liRemove);

@@ -177,9 +177,12 @@ namespace UploadFiles
                     }
                     ffmpeg.Start();
                     ffmpeg.WaitForExit();
-                    var objFileStore1 = new FileInfo(xml.ServerPath + data.FileName);
-                    objFileStore1.Delete();
-                    data.FileName = newFileName;
+                    if (ffmpeg.ExitCode == 0)
+                    {
+                        var objFileStore1 = new FileInfo(xml.ServerPath + data.FileName);
+                        objFileStore1.Delete();
+                        data.FileName = newFileName;
+                    }
                 }
                 else if (!hasQuote && inUploadFolder && fileName.IndexOf(".ppt") != -1)
                 {
@@ -194,7 +197,6 @@ namespace UploadFiles
                     flashspringSE.Start();
                     flashspringSE.WaitForExit();
                     var objFileStore = new FileInfo(xml.ServerPath + data.FileName);
-                    objFileStore.Delete();
                     argumentsWMV = "createtask -p1 " + '"' + xml.ServerPath + newFileName + '"' + " -p2 bird2mpeg.ini";
                     f2vcmdln.StartInfo.Arguments = argumentsWMV;
                     f2vcmdln.Start();
@@ -205,19 +207,19 @@ namespace UploadFiles
                     f2vcmdln.Start();
                     f2vcmdln.WaitForExit();
 
-                    argumentsWMV = "modifytask -p1 bird2mpeg.ini Target-vCovSettings -p3 MPEGCodecID -p4 2";
+                    argumentsWMV = "modifytask -p1 bird2mpeg.ini -p2 Target-vCovSettings -p3 MPEGCodecID -p4 2";
 
                     f2vcmdln.StartInfo.Arguments = argumentsWMV;
                     f2vcmdln.Start();
                     f2vcmdln.WaitForExit();
 
-                    argumentsWMV = "modifytask -p1 bird2mpeg.ini Target-vCovSettings -p3 EndFrame -p4 200";
+                    argumentsWMV = "modifytask -p1 bird2mpeg.ini -p2 Target-vCovSettings -p3 EndFrame -p4 200";
 
                     f2vcmdln.StartInfo.Arguments = argumentsWMV;
                     f2vcmdln.Start();
                     f2vcmdln.WaitForExit();
 
-                    argumentsWMV = "modifytask -p1 bird2mpeg.ini Target-vCovSettings -p3 IsBackgroundColor -p4 1";
+                    argumentsWMV = "modifytask -p1 bird2mpeg.ini -p2 Target-vCovSettings -p3 IsBackgroundColor -p4 1";
                     f2vcmdln.StartInfo.Arguments = argumentsWMV;
                     f2vcmdln.Start();
                     f2vcmdln.WaitForExit();
@@ -253,7 +255,11 @@ namespace UploadFiles
                     ffmpeg.WaitForExit();
                     var objFileStore3 = new FileInfo(xml.ServerPath + newFileName);
                     objFileStore3.Delete();
-                    data.FileName = newFileNameMPEG;
+                    if (ffmpeg.ExitCode == 0)
+                    {
+                        objFileStore.Delete();
+                        data.FileName = newFileNameMPEG;
+                    }
                 }
                 if (data.IsPrimary)
                 {
@@ -282,9 +288,9 @@ namespace UploadFiles
                     files.Files.Add(externalFile);
                 }
             }
-            //Update files only if there are changes to the metadata. We don't want to save just 
+            //Update files only if the posted list has files, kept or deleted. We don't want to save just 
             //for field name changes.
-            if (files.Files.Count == 0) return;
+            if (files.Files.Count == 0 && xml.Files.Count == 0) return;
 
             FilesMetaData = files;
         }

@@ -65,7 +65,6 @@ namespace UploadFiles
             string res = enc.GetString(memStream.ToArray());
 
             res = res.Substring(1);//ditch the funky character at the beginning.
-            res = HttpUtility.HtmlDecode(res);
 
             memStream.Close();
             return res;

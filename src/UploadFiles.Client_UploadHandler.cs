@@ -5,6 +5,7 @@ using System.Web;
 using System.Web.UI;
 using System.Xml.Serialization;
 using System.Web.UI.WebControls;
+using Microsoft.SharePoint;
 
 public class UploadHandler : Page
 {
@@ -31,6 +32,7 @@ public class UploadHandler : Page
     {
         string returnString = string.Empty;
         string path = HttpContext.Current.Request.QueryString["path"];
+        if (!IsInUploadFolder(path)) throw new UnauthorizedAccessException("The path is outside the upload folders.");
         foreach (string file in Directory.GetFiles(path))
         {
             if (!file.EndsWith(".tmp"))
@@ -59,8 +61,7 @@ public class UploadHandler : Page
             // Read the input stream into Http Content object.
             using (var inputStream = HttpContext.Current.Request.InputStream)
             {
-                var streamBytes = new byte[inputStream.Length];
-                inputStream.Read(streamBytes, 0, (int)inputStream.Length);
+                var streamBytes = new BinaryReader(inputStream).ReadBytes((int)inputStream.Length);
                 parameters = System.Text.Encoding.UTF8.GetString(streamBytes);
             }
 
@@ -95,6 +96,7 @@ public class UploadHandler : Page
 
             // Write the content to file.
             fileName = fileName + ".tmp";
+            if (!IsInUploadFolder(fileName)) throw new UnauthorizedAccessException("The file is outside the upload folders.");
             if (!Directory.Exists(Path.GetDirectoryName(fileName)))
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(fileName));
@@ -113,10 +115,10 @@ public class UploadHandler : Page
                 {
                     if ((overwrite == "true") && intOffset == 0)
                     {
+                        var bytes = Convert.FromBase64String(content);
                         fileStream.Close();
                         System.IO.File.Delete(fileName);
                         fileStream = new FileStream(fileName, FileMode.Append, FileAccess.Write);
-                        var bytes = Convert.FromBase64String(content);
                         fileStream.Write(bytes, 0, bytes.Length);
                         fileStream.Flush();
                     }
@@ -127,7 +129,7 @@ public class UploadHandler : Page
 
             if (isEof == "true")
             {
-                System.IO.File.Copy(fileName, fileName.Substring(0, fileName.IndexOf(".tmp")));
+                System.IO.File.Copy(fileName, fileName.Substring(0, fileName.Length - ".tmp".Length), overwrite == "true");
                 System.IO.File.Delete(fileName);
             }
 
@@ -138,6 +140,23 @@ public class UploadHandler : Page
         {
             Response.Write("success=false&error=" + HttpUtility.UrlEncodeUnicode(ex.Message));
         }
+    }
+
+    /// <summary>
+    /// True when the path lies inside the upload folder of one of the context's Upload Files columns.
+    /// </summary>
+    private static bool IsInUploadFolder(string path)
+    {
+        var fullPath = Path.GetFullPath(path);
+        foreach (SPField field in SPContext.Current.List.Fields)
+        {
+            var folder = field.GetCustomProperty("Upload Location URI") as string;
+            if (string.IsNullOrEmpty(folder)) continue;
+            folder = Path.GetFullPath(folder);
+            if (!folder.EndsWith(Path.DirectorySeparatorChar.ToString())) folder += Path.DirectorySeparatorChar;
+            if (fullPath.StartsWith(folder, StringComparison.OrdinalIgnoreCase)) return true;
+        }
+        return false;
     }
 
     private Dictionary<string, string> ParseParameters(string parameters)

@@ -6,7 +6,7 @@ namespace UploadFiles
 {
     class UploadFiles : SPFieldMultiLineText
     {
-        private static Dictionary<int, string> updatedUploadLocation = new Dictionary<int, string>();
+        private static Dictionary<object, string> updatedUploadLocation = new Dictionary<object, string>();
         private string uploadLocation;
 
         /// <summary>
@@ -78,7 +78,7 @@ namespace UploadFiles
         {
             get
             {
-                return updatedUploadLocation.ContainsKey(ContextId) ? updatedUploadLocation[ContextId] : uploadLocation;
+                lock (updatedUploadLocation) return updatedUploadLocation.ContainsKey(ContextId) ? updatedUploadLocation[ContextId] : uploadLocation;
             }
             set
             {
@@ -92,18 +92,18 @@ namespace UploadFiles
         /// <param name="value"></param>
         public void UpdateUploadLocation(string value)
         {
-            updatedUploadLocation[ContextId] = value;
+            lock (updatedUploadLocation) updatedUploadLocation[ContextId] = value;
         }
 
         /// <summary>
-        /// Contextid is calculated value for placing the new value so that the UploadLocation property only retrieves
-        /// the location for the appropriate context.
+        /// Contextid is the current context (or, without one, the context type) for placing the new value so that
+        /// the UploadLocation property only retrieves the location for the appropriate context.
         /// </summary>
-        public int ContextId
+        public object ContextId
         {
             get
             {
-                return SPContext.Current.GetHashCode();
+                return (object)SPContext.Current ?? typeof(SPContext);
             }
         }
         /// <summary>
@@ -122,9 +122,12 @@ namespace UploadFiles
 
             base.Update();
 
-            if (updatedUploadLocation.ContainsKey(ContextId))
+            lock (updatedUploadLocation)
             {
-                updatedUploadLocation.Remove(ContextId);
+                if (updatedUploadLocation.ContainsKey(ContextId))
+                {
+                    updatedUploadLocation.Remove(ContextId);
+                }
             }
         }
 

@@ -112,15 +112,14 @@ namespace UploadFiles
                         return fileStorePaths;
                     }
                 }
-                else
-                {
-                    var webId = Web.ID.ToString();
-                    var listId = List.ID.ToString();
-                    var uploadFolder = Guid.NewGuid().ToString();
 
-                    fileStorePaths.FileStorePath = Path.Combine(baseFilePath, string.Format(@"{0}\{1}\{2}\", webId, listId, uploadFolder));
-                    fileStorePaths.FileStoreUrl = baseUrl + (baseUrl.EndsWith("/")?"":"/") + string.Format(@"{0}/{1}/{2}/", webId, listId, uploadFolder);
-                }
+                //No file in the local file store yet: a new folder.
+                var webId = Web.ID.ToString();
+                var listId = List.ID.ToString();
+                var uploadFolder = Guid.NewGuid().ToString();
+
+                fileStorePaths.FileStorePath = Path.Combine(baseFilePath, string.Format(@"{0}\{1}\{2}\", webId, listId, uploadFolder));
+                fileStorePaths.FileStoreUrl = baseUrl + (baseUrl.EndsWith("/")?"":"/") + string.Format(@"{0}/{1}/{2}/", webId, listId, uploadFolder);
 
                 ViewState["fileStorePaths"] = fileStorePaths;
 

@@ -158,20 +158,19 @@ namespace Microsoft.SharePoint
     }
 
     /// <summary>
-    /// The context of one request: the site's one web and list, and the item the form shows.
+    /// The context of one request: the site's one web and list, and the item the form shows; none outside a request.
     /// </summary>
     public class SPContext
     {
         private static readonly SPWeb web = new SPWeb();
         private static readonly SPList list = new SPList();
-        private static readonly SPContext withoutRequest = new SPContext();
 
         public static SPContext Current
         {
             get
             {
                 HttpContext http = HttpContext.Current;
-                if (http == null) return withoutRequest;
+                if (http == null) return null;
                 SPContext context = http.Items[typeof(SPContext)] as SPContext;
                 if (context == null) http.Items[typeof(SPContext)] = context = new SPContext();
                 return context;

@@ -66,13 +66,31 @@ namespace UploadFiles.Tests
             var page = await site.Get(display.Url.ToString().Replace("?ID=", "?mode=Edit&ID="));
             Assert.Contains("value=\"second.txt\"", page.Html);
 
-            page.Set("rbn", "second.txt").Set("field0_chk_0", "on").Set("Save", "Save");
+            string shared = Path.Combine(site.UploadFolder, "shared.txt");
+            System.IO.File.WriteAllText(shared, "a file on a share, linked by its path");
+            page.Set("rbn", "second.txt").Set("field0_chk_0", "on").Set("Row2", "NonHostedContent2").Set("NonHostedContentText2", shared).Set("Save", "Save");
             page = await site.Submit(page, File("FileUpload1", "third.txt"));
 
             var links = Links(page);
-            Assert.Equal(new[] { "second.txt", "http://127.0.0.1/x", "javascript:alert(1)", "third.txt" }, links.Select(link => link.Split(' ')[0]));
+            Assert.Equal(new[] { "second.txt", "http://127.0.0.1/x", "javascript:alert(1)", "third.txt", shared }, links.Select(link => link.Split(' ')[0]));
             Assert.False(System.IO.File.Exists(Path.Combine(site.UploadFolder, folder, "first.txt")));
             Assert.True(System.IO.File.Exists(Path.Combine(site.UploadFolder, folder, "third.txt")));
+
+            page = await site.Get(display.Url.ToString().Replace("?ID=", "?mode=Edit&ID="));
+            page = await site.Submit(page.Set("field0_chk_4", "on").Set("Save", "Save"));
+            Assert.Equal(4, Links(page).Length);
+            Assert.True(System.IO.File.Exists(shared));
+        }
+
+        [Fact]
+        public async Task EditPostbackWithoutSaveChangesNothing()
+        {
+            var display = await NewItem();
+            var page = await site.Get(display.Url.ToString().Replace("?ID=", "?mode=Edit&ID="));
+            page = await site.Submit(page.Set("field0_chk_0", "on"), File("FileUpload1", "other.txt"));
+
+            Assert.Contains("value=\"first.txt\"", page.Html);
+            Assert.Equal(Links(display), Links(await site.Get(display.Url.ToString())));
         }
     }
 }

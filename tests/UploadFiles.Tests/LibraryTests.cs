@@ -34,7 +34,7 @@ namespace UploadFiles.Tests
         public void FileXmlRoundTripsWithoutItsByteOrderMark()
         {
             var xml = new FileXml(@"C:\up\", "http://x/up/");
-            xml.Files.Add(new FileData { FileName = "b.mp4", IsPrimary = true, FileType = FileType.Reference, FileAction = FileAction.Delete });
+            xml.Files.Add(new FileData { FileName = "Q&A <1>.mp4", IsPrimary = true, FileType = FileType.Reference, FileAction = FileAction.Delete });
 
             string text = FileXml.Serialize(xml);
             var back = FileXml.Deserialize(text);
@@ -42,7 +42,7 @@ namespace UploadFiles.Tests
             Assert.StartsWith("<?xml", text);
             Assert.Equal(@"C:\up\", back.ServerPath);
             Assert.Equal("http://x/up/", back.ClientUrl);
-            Assert.Equal("b.mp4", back.Files[0].FileName);
+            Assert.Equal("Q&A <1>.mp4", back.Files[0].FileName);
             Assert.Equal(FileType.Reference, back.Files[0].FileType);
             Assert.Equal(FileAction.Delete, back.Files[0].FileAction);
         }
@@ -72,6 +72,10 @@ namespace UploadFiles.Tests
             field.UploadLocation = @"D:\other\###http://y/";
             field.Update();
             Assert.Equal(@"C:\up\", field.GetCustomProperty("Upload Location URI"));
+
+            field.UpdateUploadLocation(@"D:\new\###http://z/###HTTP Post upload");
+            field.Update();
+            Assert.Equal(@"D:\new\", field.GetCustomProperty("Upload Location URI"));
         }
 
         [Fact]

@@ -56,6 +56,10 @@ namespace UploadFiles.Tests
             Assert.Contains("<param name=\"initParams\" value=\"uploadPage=/ClientBin/UploadHandler.aspx,filesTextField=field0_FilesHiddenField\">", page.Html);
             Assert.Contains("id=\"field0_FilesHiddenField\"", page.Html);
             Assert.Contains("Sys.WebForms.PageRequestManager", page.Html);
+
+            xml.Files.Add(new FileData { FileName = "http://127.0.0.1/x", FileType = FileType.Reference, IsPrimary = true });
+            page = await site.Submit(page.Set("FilesHiddenField", HttpUtility.HtmlEncode(FileXml.Serialize(xml))).Set("Save", "Save"));
+            Assert.StartsWith(site.UploadFolder + "\\", HiddenFileXml(await site.Get(page.Url.ToString().Replace("?ID=", "?mode=Edit&ID="))).ServerPath);
         }
 
         [Fact]
@@ -71,6 +75,8 @@ namespace UploadFiles.Tests
             Assert.EndsWith("a.txt", listed);
             Assert.Equal("abcde", File.ReadAllText(listed.Replace('\\', '/')));
             Assert.StartsWith("success=false&error=", await Handler("", "fileName=" + folder + "b.txt&data=AA==&isEof=true"));
+            Assert.Equal("success=true&nextOffset=3", await Handler("", "fileName=" + folder + "a.txt&data=" + Convert.ToBase64String(Encoding.ASCII.GetBytes("xyz")) + "&offset=0&isEof=true&overwrite=true"));
+            Assert.Equal("xyz", File.ReadAllText(listed.Replace('\\', '/')));
         }
 
         [Fact]
@@ -83,26 +89,35 @@ namespace UploadFiles.Tests
             await Chunk(xml.ServerPath + "clip.mp4", File.ReadAllBytes(inside), 0, true);
             await Chunk(xml.ServerPath + "deck.ppt", Encoding.ASCII.GetBytes("slides"), 0, true);
             await Chunk(xml.ServerPath + "notes.txt", Encoding.ASCII.GetBytes("notes"), 0, true);
+            await Chunk(xml.ServerPath + "broken.mov", Encoding.ASCII.GetBytes("not a movie"), 0, true);
             await Chunk(xml.ServerPath + "say\"hi\".mp4", Encoding.ASCII.GetBytes("kept as it is"), 0, true);
             string outside = Path.GetTempFileName();
             xml.Files.Add(new FileData { FileName = "clip.mp4", IsPrimary = true });
             xml.Files.Add(new FileData { FileName = "deck.ppt" });
             xml.Files.Add(new FileData { FileName = "notes.txt" });
+            xml.Files.Add(new FileData { FileName = "broken.mov" });
             xml.Files.Add(new FileData { FileName = "say\"hi\".mp4" });
             xml.Files.Add(new FileData { FileName = "../../../source.mp4", FileAction = FileAction.Delete });
             xml.Files.Add(new FileData { FileName = outside, FileAction = FileAction.Delete });
 
             page.Set("FilesHiddenField", HttpUtility.HtmlEncode(FileXml.Serialize(xml))).Set("Save", "Save");
             page = await site.Submit(page);
-            var stored = HiddenFileXml(await site.Get(page.Url.ToString().Replace("?ID=", "?mode=Edit&ID=")));
+            string edit = page.Url.ToString().Replace("?ID=", "?mode=Edit&ID=");
+            page = await site.Get(edit);
+            var stored = HiddenFileXml(page);
 
-            Assert.Equal(new[] { "clip.wmv", "deck.wmv", "notes.txt", "say\"hi\".mp4" }, stored.Files.ConvertAll(file => file.FileName));
+            Assert.Equal(new[] { "clip.wmv", "deck.wmv", "notes.txt", "broken.mov", "say\"hi\".mp4" }, stored.Files.ConvertAll(file => file.FileName));
             Assert.True(stored.Files[0].IsPrimary);
             string folder = xml.ServerPath.Replace('\\', '/');
-            Assert.Equal(new[] { "clip.wmv", "deck.wmv", "notes.txt", "say\"hi\".mp4" }, Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(name => name));
+            Assert.Equal(new[] { "broken.mov", "clip.wmv", "deck.wmv", "notes.txt", "say\"hi\".mp4" }, Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(name => name));
             Assert.False(File.Exists(inside));
             Assert.True(File.Exists(outside));
             File.Delete(outside);
+
+            stored.Files.ForEach(file => file.FileAction = FileAction.Delete);
+            await site.Submit(page.Set("FilesHiddenField", HttpUtility.HtmlEncode(FileXml.Serialize(stored))).Set("Save", "Save"));
+            Assert.Empty(HiddenFileXml(await site.Get(edit)).Files);
+            Assert.Empty(Directory.GetFiles(folder));
         }
     }
 }
