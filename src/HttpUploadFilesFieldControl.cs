@@ -252,12 +252,7 @@ namespace UploadFiles
             if (ControlMode == SPControlMode.Display)
             {
                 base.CreateChildControls();
-                string filesMetadataSerializedString = string.Empty;
-
-                if (!string.IsNullOrEmpty(FilesMetaDataSerializedString))
-                {
-                    filesMetadataSerializedString = FilesMetaDataSerializedString;
-                }
+                string filesMetadataSerializedString = FilesMetaDataSerializedString;
 
                 if (!string.IsNullOrEmpty(filesMetadataSerializedString))
                 {

@@ -63,7 +63,8 @@ namespace UploadFiles.Tests
         {
             var display = await NewItem();
             var folder = Path.GetDirectoryName(new Uri(site.UploadUrl).MakeRelativeUri(new Uri(Links(display)[0].Split(' ')[1])).ToString());
-            var page = await site.Get(display.Url.ToString().Replace("?ID=", "?mode=Edit&ID="));
+            string edit = display.Url.ToString().Replace("?ID=", "?mode=Edit&ID=");
+            var page = await site.Get(edit);
             Assert.Contains("value=\"second.txt\"", page.Html);
 
             string shared = Path.Combine(site.UploadFolder, "shared.txt");
@@ -76,7 +77,7 @@ namespace UploadFiles.Tests
             Assert.False(System.IO.File.Exists(Path.Combine(site.UploadFolder, folder, "first.txt")));
             Assert.True(System.IO.File.Exists(Path.Combine(site.UploadFolder, folder, "third.txt")));
 
-            page = await site.Get(display.Url.ToString().Replace("?ID=", "?mode=Edit&ID="));
+            page = await site.Get(edit);
             page = await site.Submit(page.Set("field0_chk_4", "on").Set("Save", "Save"));
             Assert.Equal(4, Links(page).Length);
             Assert.True(System.IO.File.Exists(shared));
