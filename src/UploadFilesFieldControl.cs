@@ -128,7 +128,7 @@ namespace UploadFiles
         }
 
         /// <summary>
-        /// Name of the master page defot template to use when rendering the field control
+        /// Name of the default template to use when rendering the field control
         /// </summary>
         protected override string DefaultTemplateName
         {
@@ -193,7 +193,7 @@ namespace UploadFiles
         /// <returns></returns>
         bool IPostBackDataHandler.LoadPostData(string postDataKey, NameValueCollection postCollection)
         {
-            return OnLostPostData(postDataKey, postCollection);
+            return OnLoadPostData(postDataKey, postCollection);
         }
 
         /// <summary>
@@ -202,7 +202,7 @@ namespace UploadFiles
         /// <param name="postDataKey"></param>
         /// <param name="postCollection"></param>
         /// <returns></returns>
-        protected virtual bool OnLostPostData(string postDataKey, NameValueCollection postCollection)
+        protected virtual bool OnLoadPostData(string postDataKey, NameValueCollection postCollection)
         {
             return true;
         }
