@@ -43,7 +43,6 @@ namespace UploadFiles
                     var xtw = new XmlTextWriter(memStreamOutput,  Encoding.UTF8);
 
                     xs.Serialize(xtw, filesObject);
-                    memStreamOutput = (MemoryStream) xtw.BaseStream;
                     var encoding = new UTF8Encoding();
                     xmlFiles =  encoding.GetString(memStreamOutput.ToArray());
                 }

@@ -60,8 +60,7 @@ namespace UploadFiles
             XmlTextWriter xtw = new XmlTextWriter(memStream, Encoding.UTF8);
             xs.Serialize(xtw, fileXml);
 
-            memStream = (MemoryStream)xtw.BaseStream;
-            UTF8Encoding enc = new System.Text.UTF8Encoding();
+            UTF8Encoding enc = new UTF8Encoding();
             string res = enc.GetString(memStream.ToArray());
 
             res = res.Substring(1);//ditch the funky character at the beginning.

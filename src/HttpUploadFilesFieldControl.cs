@@ -746,7 +746,7 @@ namespace UploadFiles
                                             return;
                                         }
 
-                                        DirectoryInfo info = Directory.CreateDirectory(uploadLocationURI + newClientPath);
+                                        Directory.CreateDirectory(uploadLocationURI + newClientPath);
                                         System.Diagnostics.Trace.WriteLine("The directory was created successfully");
                                     }
                                     catch (Exception)
@@ -819,7 +819,6 @@ namespace UploadFiles
        public void UpdateFieldValueInEdit()
         {
             System.Diagnostics.Trace.WriteLine("entering UpdateFieldValueInEdit method");
-            string serializedMetaData = string.Empty;
             ExternalFilesMetadata metadata = this.Metadata;
             List<ExternalFileInfo> filesForDeletion = new List<ExternalFileInfo>();
             string newServerPath = string.Empty;
@@ -932,7 +931,7 @@ namespace UploadFiles
                                             return;
                                         }
 
-                                        DirectoryInfo info = Directory.CreateDirectory(uploadLocationURI + intermediateUriValue);
+                                        Directory.CreateDirectory(uploadLocationURI + intermediateUriValue);
                                         System.Diagnostics.Trace.WriteLine("The directory was created successfully");
                                     }
                                     catch (Exception)
@@ -1007,11 +1006,6 @@ namespace UploadFiles
         public override void UpdateFieldValueInItem()
         {
             System.Diagnostics.Trace.WriteLine("entering UpdateFieldValueinItem method");
-            SPWeb web = this.Web;
-            SPList list = this.List;
-            string newClientPath = string.Empty;
-            string uploadLocationURI = string.Empty;
-            string iisBaseUrl = string.Empty;
             if (this.ControlMode == SPControlMode.Edit)
             {
                 this.UpdateFieldValueInEdit();
@@ -1059,7 +1053,7 @@ namespace UploadFiles
                         System.Diagnostics.Trace.WriteLine("That path exists already.");
                     }
 
-                    DirectoryInfo info = Directory.CreateDirectory(uploadLocationURI + newClientPath1);
+                    Directory.CreateDirectory(uploadLocationURI + newClientPath1);
                     System.Diagnostics.Trace.WriteLine("The directory was created successfully");
                 }
                 catch (Exception)

@@ -11,9 +11,7 @@ namespace UploadFiles
 
         public object MySaveViewState()
         {
-            int ItemCount = Items.Count;
-            object objState = base.SaveViewState();
-            return objState;
+            return base.SaveViewState();
         }
     }
 }

@@ -76,13 +76,10 @@ namespace UploadFiles
             base.CreateChildControls();
             filesHiddenField = TemplateContainer.FindControl("FilesHiddenField") as HiddenField;
 
-            string clientID = filesHiddenField == null ? "NULL" : filesHiddenField.ClientID;
-            var serializedItems = string.Empty;
-
-            serializedItems = FileXml.Serialize(FileXml);
+            var serializedItems = FileXml.Serialize(FileXml);
             serializedItems = serializedItems.Replace("\n", string.Empty).Replace("\r", string.Empty);
 
-            filesHiddenField.Value = System.Web.HttpUtility.HtmlEncode(serializedItems);
+            filesHiddenField.Value = HttpUtility.HtmlEncode(serializedItems);
 
             var uploadPage = @"/ClientBin/UploadHandler.aspx";
 
@@ -138,11 +135,7 @@ namespace UploadFiles
             //Populate files metadata
             if (filesHiddenField.Value == null) return;
 
-            string deserializeValues = filesHiddenField.Value;
-
-            deserializeValues = HttpUtility.HtmlDecode(deserializeValues);
-
-            FileXml xml = FileXml.Deserialize(deserializeValues);
+            FileXml xml = FileXml.Deserialize(HttpUtility.HtmlDecode(filesHiddenField.Value));
 
             foreach (FileData data in xml.Files)
             {

@@ -66,8 +66,7 @@ namespace UploadFiles
                 }
                 else
                 {
-                    var savedMetadataXml = value.ToString();
-                    filesMetaData = ExternalFilesMetadata.Deserialize(savedMetadataXml);
+                    filesMetaData = ExternalFilesMetadata.Deserialize(value.ToString());
                 }
 
                 return filesMetaData;
@@ -75,8 +74,7 @@ namespace UploadFiles
             set
             {
                 this.filesMetaData = value;
-                string newXmlValue = ExternalFilesMetadata.Serialize(value);
-                ItemFieldValue = newXmlValue;
+                ItemFieldValue = ExternalFilesMetadata.Serialize(value);
             }
         }
 
