@@ -112,11 +112,11 @@ namespace UploadFiles
             }
 
             var arguments = string.Empty;
-            var argumentsWMV = string.Empty;
+            var argumentsMPEG = string.Empty;
             var argumentsSWF = string.Empty;
             var fileName = string.Empty;
             var newFileName = string.Empty;
-            var newFileNameMPEG = string.Empty;
+            var newFileNameWMV = string.Empty;
             var index = 0;
 
             var ffmpeg = new Process();
@@ -172,8 +172,8 @@ namespace UploadFiles
                     ffmpeg.WaitForExit();
                     if (ffmpeg.ExitCode == 0)
                     {
-                        var objFileStore1 = new FileInfo(xml.ServerPath + data.FileName);
-                        objFileStore1.Delete();
+                        var mediaFile = new FileInfo(xml.ServerPath + data.FileName);
+                        mediaFile.Delete();
                         data.FileName = newFileName;
                     }
                 }
@@ -189,69 +189,69 @@ namespace UploadFiles
                     flashspringSE.StartInfo.Arguments = argumentsSWF;
                     flashspringSE.Start();
                     flashspringSE.WaitForExit();
-                    var objFileStore = new FileInfo(xml.ServerPath + data.FileName);
-                    argumentsWMV = "createtask -p1 " + '"' + xml.ServerPath + newFileName + '"' + " -p2 bird2mpeg.ini";
-                    f2vcmdln.StartInfo.Arguments = argumentsWMV;
+                    var pptFile = new FileInfo(xml.ServerPath + data.FileName);
+                    argumentsMPEG = "createtask -p1 " + '"' + xml.ServerPath + newFileName + '"' + " -p2 bird2mpeg.ini";
+                    f2vcmdln.StartInfo.Arguments = argumentsMPEG;
                     f2vcmdln.Start();
                     f2vcmdln.WaitForExit();
-                    argumentsWMV = "modifytask -p1 bird2mpeg.ini -p2 Target-vCovSettings -p3 VideoType -p4 1";
+                    argumentsMPEG = "modifytask -p1 bird2mpeg.ini -p2 Target-vCovSettings -p3 VideoType -p4 1";
 
-                    f2vcmdln.StartInfo.Arguments = argumentsWMV;
-                    f2vcmdln.Start();
-                    f2vcmdln.WaitForExit();
-
-                    argumentsWMV = "modifytask -p1 bird2mpeg.ini -p2 Target-vCovSettings -p3 MPEGCodecID -p4 2";
-
-                    f2vcmdln.StartInfo.Arguments = argumentsWMV;
+                    f2vcmdln.StartInfo.Arguments = argumentsMPEG;
                     f2vcmdln.Start();
                     f2vcmdln.WaitForExit();
 
-                    argumentsWMV = "modifytask -p1 bird2mpeg.ini -p2 Target-vCovSettings -p3 EndFrame -p4 200";
+                    argumentsMPEG = "modifytask -p1 bird2mpeg.ini -p2 Target-vCovSettings -p3 MPEGCodecID -p4 2";
 
-                    f2vcmdln.StartInfo.Arguments = argumentsWMV;
+                    f2vcmdln.StartInfo.Arguments = argumentsMPEG;
                     f2vcmdln.Start();
                     f2vcmdln.WaitForExit();
 
-                    argumentsWMV = "modifytask -p1 bird2mpeg.ini -p2 Target-vCovSettings -p3 IsBackgroundColor -p4 1";
-                    f2vcmdln.StartInfo.Arguments = argumentsWMV;
+                    argumentsMPEG = "modifytask -p1 bird2mpeg.ini -p2 Target-vCovSettings -p3 EndFrame -p4 200";
+
+                    f2vcmdln.StartInfo.Arguments = argumentsMPEG;
                     f2vcmdln.Start();
                     f2vcmdln.WaitForExit();
 
-                    argumentsWMV = "modifytask -p1 bird2mpeg.ini -p2 Target-vCovSettings -p3 BackgroundColor -p4 16777215";
-                    f2vcmdln.StartInfo.Arguments = argumentsWMV;
+                    argumentsMPEG = "modifytask -p1 bird2mpeg.ini -p2 Target-vCovSettings -p3 IsBackgroundColor -p4 1";
+                    f2vcmdln.StartInfo.Arguments = argumentsMPEG;
                     f2vcmdln.Start();
                     f2vcmdln.WaitForExit();
 
-                    argumentsWMV = "modifytask -p1 bird2mpeg.ini -p2 Target-aCovSettings -p3 Source -p4 0";
-                    f2vcmdln.StartInfo.Arguments = argumentsWMV;
-                    f2vcmdln.Start();
-                    f2vcmdln.WaitForExit();
-                    argumentsWMV = "execute -p1 bird2mpeg.ini";
-                    f2vcmdln.StartInfo.Arguments = argumentsWMV;
+                    argumentsMPEG = "modifytask -p1 bird2mpeg.ini -p2 Target-vCovSettings -p3 BackgroundColor -p4 16777215";
+                    f2vcmdln.StartInfo.Arguments = argumentsMPEG;
                     f2vcmdln.Start();
                     f2vcmdln.WaitForExit();
 
-                    var objFileStore2 = new FileInfo(xml.ServerPath + newFileName);
-                    objFileStore2.Delete();
+                    argumentsMPEG = "modifytask -p1 bird2mpeg.ini -p2 Target-aCovSettings -p3 Source -p4 0";
+                    f2vcmdln.StartInfo.Arguments = argumentsMPEG;
+                    f2vcmdln.Start();
+                    f2vcmdln.WaitForExit();
+                    argumentsMPEG = "execute -p1 bird2mpeg.ini";
+                    f2vcmdln.StartInfo.Arguments = argumentsMPEG;
+                    f2vcmdln.Start();
+                    f2vcmdln.WaitForExit();
+
+                    var swfFile = new FileInfo(xml.ServerPath + newFileName);
+                    swfFile.Delete();
                     index = newFileName.IndexOf(".");
                     newFileName = newFileName.Remove(index);
                     newFileName += ".mpg";
 
-                    newFileNameMPEG = newFileName;
-                    index = newFileNameMPEG.IndexOf(".");
-                    newFileNameMPEG = newFileNameMPEG.Remove(index);
-                    newFileNameMPEG += ".wmv";
+                    newFileNameWMV = newFileName;
+                    index = newFileNameWMV.IndexOf(".");
+                    newFileNameWMV = newFileNameWMV.Remove(index);
+                    newFileNameWMV += ".wmv";
 
-                    arguments = "-i " + '"' + xml.ServerPath + newFileName + '"' + " -s cif -vcodec wmv2 -acodec wmav2 " + '"' + xml.ServerPath + newFileNameMPEG + '"';
+                    arguments = "-i " + '"' + xml.ServerPath + newFileName + '"' + " -s cif -vcodec wmv2 -acodec wmav2 " + '"' + xml.ServerPath + newFileNameWMV + '"';
                     ffmpeg.StartInfo.Arguments = arguments;
                     ffmpeg.Start();
                     ffmpeg.WaitForExit();
-                    var objFileStore3 = new FileInfo(xml.ServerPath + newFileName);
-                    objFileStore3.Delete();
+                    var mpegFile = new FileInfo(xml.ServerPath + newFileName);
+                    mpegFile.Delete();
                     if (ffmpeg.ExitCode == 0)
                     {
-                        objFileStore.Delete();
-                        data.FileName = newFileNameMPEG;
+                        pptFile.Delete();
+                        data.FileName = newFileNameWMV;
                     }
                 }
                 if (data.IsPrimary)
