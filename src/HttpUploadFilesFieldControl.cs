@@ -696,7 +696,7 @@ namespace UploadFiles
             System.Diagnostics.Trace.WriteLine("entering UpdateFieldValueInNew method");
             SPWeb web = this.Web;
             SPList list = this.List;
-            string newClientPath = string.Empty;
+            string intermediateUriValue = string.Empty;
             string uploadLocationURI = string.Empty;
             string iisBaseUrl = string.Empty;
             ExternalFilesMetadata metadata = new ExternalFilesMetadata();
@@ -730,23 +730,23 @@ namespace UploadFiles
                                     }
 
                                     string newDirectory = System.Guid.NewGuid().ToString();
-                                    newClientPath = web.ID.ToString() + "\\" + list.ID.ToString() + "\\" + newDirectory + "\\";
-                                    serverPath = uploadLocationURI + newClientPath;
+                                    intermediateUriValue = web.ID.ToString() + "\\" + list.ID.ToString() + "\\" + newDirectory + "\\";
+                                    serverPath = uploadLocationURI + intermediateUriValue;
 
                                     if (!string.IsNullOrEmpty(iisBaseUrl))
                                     {
-                                        clientPath = iisBaseUrl + newClientPath.Replace("\\", "/");
+                                        clientPath = iisBaseUrl + intermediateUriValue.Replace("\\", "/");
                                     }
 
                                     try
                                     {
-                                        if (Directory.Exists(uploadLocationURI + newClientPath))
+                                        if (Directory.Exists(uploadLocationURI + intermediateUriValue))
                                         {
                                             System.Diagnostics.Trace.WriteLine("That path exists already.");
                                             return;
                                         }
 
-                                        Directory.CreateDirectory(uploadLocationURI + newClientPath);
+                                        Directory.CreateDirectory(uploadLocationURI + intermediateUriValue);
                                         System.Diagnostics.Trace.WriteLine("The directory was created successfully");
                                     }
                                     catch (Exception)
@@ -1023,7 +1023,7 @@ namespace UploadFiles
         {
             SPWeb web = this.Web;
             SPList list = this.List;
-            string newClientPath1 = string.Empty;
+            string intermediateUriValue = string.Empty;
             string uploadLocationURI = string.Empty;
             string iisBaseUrl = string.Empty;
             if (Field.GetCustomProperty("Upload Location URI") != null)
@@ -1044,16 +1044,16 @@ namespace UploadFiles
                 }
 
                 string newDirectory = System.Guid.NewGuid().ToString();
-                newClientPath1 = web.ID.ToString() + "\\" + list.ID.ToString() + "\\" + newDirectory + "\\";
+                intermediateUriValue = web.ID.ToString() + "\\" + list.ID.ToString() + "\\" + newDirectory + "\\";
 
                 try
                 {
-                    if (Directory.Exists(uploadLocationURI + newClientPath1))
+                    if (Directory.Exists(uploadLocationURI + intermediateUriValue))
                     {
                         System.Diagnostics.Trace.WriteLine("That path exists already.");
                     }
 
-                    Directory.CreateDirectory(uploadLocationURI + newClientPath1);
+                    Directory.CreateDirectory(uploadLocationURI + intermediateUriValue);
                     System.Diagnostics.Trace.WriteLine("The directory was created successfully");
                 }
                 catch (Exception)
@@ -1065,8 +1065,8 @@ namespace UploadFiles
                 }
             }
 
-            newServerPath = uploadLocationURI + newClientPath1;
-            newClientPath = iisBaseUrl + newClientPath1.Replace("\\", "/");
+            newServerPath = uploadLocationURI + intermediateUriValue;
+            newClientPath = iisBaseUrl + intermediateUriValue.Replace("\\", "/");
         }
 
         private static string GetLinkUrl(string url)
