@@ -13,7 +13,7 @@ namespace UploadFiles
         protected TextBox txtSiteURL;
         protected TextBox txtIISBaseURL;
         protected DropDownList uploadTypeDDList;
-        private string value = " ";
+        private string uploadLocationValue = " ";
         private string iisBaseURLValue = " ";
         private string uploadMethod = "HTTP Post upload";
 
@@ -26,7 +26,7 @@ namespace UploadFiles
                 EnsureChildControls();
                 
                 //Check post back
-                value = txtSiteURL.Text;
+                uploadLocationValue = txtSiteURL.Text;
                 iisBaseURLValue = txtIISBaseURL.Text;
 
                 if (upload.GetCustomProperty("Upload Location URI") != null)
@@ -90,24 +90,24 @@ namespace UploadFiles
             if (isNewField)
             {
 
-                value = txtSiteURL.Text;
+                uploadLocationValue = txtSiteURL.Text;
                 iisBaseURLValue = txtIISBaseURL.Text;
 
                 ValidateDirectory();
-                upload.UpdateUploadLocation(value + "###" + iisBaseURLValue + "###" + uploadMethod);
+                upload.UpdateUploadLocation(uploadLocationValue + "###" + iisBaseURLValue + "###" + uploadMethod);
             }
             else
             {
                 ValidateDirectory();
-                upload.UploadLocation = value + "###" + iisBaseURLValue + "###" + uploadMethod;
+                upload.UploadLocation = uploadLocationValue + "###" + iisBaseURLValue + "###" + uploadMethod;
             }
         }
 
         public void ValidateDirectory()
         {
-            if (!(string.IsNullOrEmpty(value)))
+            if (!(string.IsNullOrEmpty(uploadLocationValue)))
             {
-                if (Directory.Exists(value))
+                if (Directory.Exists(uploadLocationValue))
                 {
                     FormatUploadLocation();
                 }
@@ -120,11 +120,11 @@ namespace UploadFiles
 
         public void FormatUploadLocation()
         {
-            if (!(string.IsNullOrEmpty(value)))
+            if (!(string.IsNullOrEmpty(uploadLocationValue)))
             {
-                if (!(value.EndsWith(@"\")))
+                if (!(uploadLocationValue.EndsWith(@"\")))
                 {
-                    value += @"\";
+                    uploadLocationValue += @"\";
                 }
             }
             if (!(string.IsNullOrEmpty(iisBaseURLValue)))
