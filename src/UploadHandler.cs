@@ -15,8 +15,8 @@ public class UploadHandler : Page
         {
             if (HttpContext.Current.Request.QueryString["action"] != null)
             {
-                var parameters = HttpContext.Current.Request.QueryString["action"];
-                if (parameters == "getFiles")
+                var action = HttpContext.Current.Request.QueryString["action"];
+                if (action == "getFiles")
                     GetFiles();
             }
             else
