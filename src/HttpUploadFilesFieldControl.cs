@@ -621,6 +621,8 @@ namespace UploadFiles
             System.Diagnostics.Trace.WriteLine("exiting RaisePostDataChaangedEvent method");
         }
 
+        #endregion  //IPostBackDataHandler Members
+
         public void DeleteFileFromLocalFileStore(ExternalFileInfo fileInfo)
         {
             System.Diagnostics.Trace.WriteLine("entering DeletFileFromLocalFileStore method");
@@ -1114,7 +1116,6 @@ namespace UploadFiles
 
             System.Diagnostics.Trace.WriteLine("exiting GetUploadLocationURI method");
         }
-        #endregion  //IPostBackDataHandler Members
     }
 
 }
